@@ -35,6 +35,15 @@ public class TextureBlendTestTests
 	}
 
 	[Fact]
+	public void Slice0KeepsItsWaveCountWhenRefilled()
+	{
+		FHost.Frame("Wave Count=1,4");
+		var first = Pixels(0).ToArray();
+		FHost.Frame("Blend=0.3");
+		Assert.Equal(first, Pixels(0));
+	}
+
+	[Fact]
 	public void SlicesTakeTheirWidthAndAtLeastOnePixel()
 	{
 		FHost.Frame("Width=0");

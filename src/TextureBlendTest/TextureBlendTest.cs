@@ -92,6 +92,7 @@ namespace VVVV.Nodes
 
 		protected override unsafe void UpdateTexture(int Slice, Texture texture)
 		{
+			FCurrentSlice = Slice;
 			if (Slice == 0) {
 				if (FSwitchTexturesIn[0]) {
 					TextureUtils.Fill32BitTexInPlace(texture, this.FillTexure2);
@@ -100,7 +101,6 @@ namespace VVVV.Nodes
 					TextureUtils.Fill32BitTexInPlace(texture, this.FillTexure1);
 				}
 			} else {
-				FCurrentSlice = Slice;
 				try {
 					Device device = texture.Device;
 					
