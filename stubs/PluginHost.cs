@@ -65,8 +65,9 @@ namespace VVVV.Hosting
 
 		public void Log(LogType type, string message)
 		{
-			Console.WriteLine(type + ": " + message);
-			Entries.Add(type + ": " + message);
+			string entry = type + ": " + message;
+			Console.WriteLine(entry);
+			Entries.Add(entry);
 		}
 	}
 
