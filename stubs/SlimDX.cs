@@ -1,6 +1,7 @@
 // Stand-in for SlimDX and its Direct3D9 device (not served by any registry; Direct3D9 needs Windows).
 // Only the members that the node, the vvvv stand-in and the example call. Textures and vertex buffers
-// hold their data in memory; the renderer is not rebuilt: DrawPrimitives draws nothing.
+// hold their data in memory, so Dispose has nothing to release; the renderer is not rebuilt: DrawPrimitives
+// draws nothing, and the back buffer, render target 0 until one is set, is never shown.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -102,6 +103,7 @@ namespace SlimDX.Direct3D9
 	public class Device
 	{
 		readonly Dictionary<RenderState, int> FRenderStates = new Dictionary<RenderState, int>();
+		readonly Dictionary<int, Surface> FRenderTargets = new Dictionary<int, Surface> { [0] = new Surface(1, 1) };
 
 		public Capabilities Capabilities { get; } = new Capabilities();
 
@@ -125,6 +127,16 @@ namespace SlimDX.Direct3D9
 			SetRenderState(state, (int)value);
 		}
 
+		public Surface GetRenderTarget(int index)
+		{
+			return FRenderTargets.GetValueOrDefault(index);
+		}
+
+		public void SetRenderTarget(int index, Surface target)
+		{
+			FRenderTargets[index] = target;
+		}
+
 		public void ColorFill(Surface surface, Color4 color)
 		{
 			Array.Fill(surface.Pixels, color.ToArgb());
@@ -132,7 +144,6 @@ namespace SlimDX.Direct3D9
 
 		public void BeginScene() {}
 		public void EndScene() {}
-		public void SetRenderTarget(int index, Surface target) {}
 		public void SetTransform(TransformState state, Matrix value) {}
 		public void SetSamplerState(int sampler, SamplerState type, TextureAddress value) {}
 		public void SetTextureStageState(int stage, TextureStage type, int value) {}
@@ -153,6 +164,8 @@ namespace SlimDX.Direct3D9
 		{
 			Width = width; Height = height; Pixels = new uint[width * height];
 		}
+
+		public void Dispose() {}
 	}
 
 	public class Texture
@@ -171,6 +184,8 @@ namespace SlimDX.Direct3D9
 		{
 			return FSurface;
 		}
+
+		public void Dispose() {}
 
 		public static void ToFile(Texture texture, string fileName, ImageFileFormat format)
 		{
@@ -215,5 +230,6 @@ namespace SlimDX.Direct3D9
 		}
 
 		public void Unlock() {}
+		public void Dispose() {}
 	}
 }

@@ -56,8 +56,10 @@ public class TextureBlendTestTests
 	[Fact]
 	public void Slice1IsClearedAndBlendsByTheClampedFactor()
 	{
+		var backBuffer = FHost.Device.GetRenderTarget(0);
 		FHost.Frame("Enable Blend=1;TextureU Change=0.25");
 		Assert.All(Pixels(1), pixel => Assert.Equal(0xFF191919u, pixel));
+		Assert.Same(backBuffer, FHost.Device.GetRenderTarget(0));
 		Assert.Equal(0x7F7F7F7F, FHost.Device.GetRenderState(RenderState.TextureFactor));
 		Assert.Contains("Debug: datastream:  | -1 | 1 | 0 | 0.25 | 0 | -1 | -1 | 0 | 0.25 | 1 | 1 | 1 | 0 | 1.25 | 0 | 1 | -1 | 0 | 1.25 | 1", FHost.Entries);
 		FHost.Frame("Blend=2");

@@ -112,10 +112,14 @@ namespace VVVV.Nodes
 					
 					
 
+					Surface oldTarget = device.GetRenderTarget(0);
+					Surface target = texture.GetSurfaceLevel(0);
+					VertexBuffer vb = null;
 					device.BeginScene();
+					try {
 
-					device.SetRenderTarget(0, texture.GetSurfaceLevel(0));
-					device.ColorFill(texture.GetSurfaceLevel(0), new SlimDX.Color4(1.0f, 0.1f, 0.1f, 0.1f));
+					device.SetRenderTarget(0, target);
+					device.ColorFill(target, new SlimDX.Color4(1.0f, 0.1f, 0.1f, 0.1f));
 
 					device.SetTransform(TransformState.View, Matrix.LookAtLH(new Vector3(0, 0, -2), new Vector3(0, 0, 0), new Vector3(0, 1, 0)));
                device.SetTransform(TransformState.Projection, Matrix.OrthoLH(2,2,1,1000f));
@@ -160,7 +164,7 @@ namespace VVVV.Nodes
 					}
 
 
-					VertexBuffer vb = this.CreateQuadTexturedVertexBuffer(device);
+					vb = this.CreateQuadTexturedVertexBuffer(device);
 					device.SetStreamSource(0, vb, 0, Marshal.SizeOf(typeof(TexturedVertex)));
 					if (FBlendEnableIn[0]) {
 						device.SetStreamSource(1, vb, 0, Marshal.SizeOf(typeof(TexturedVertex)));
@@ -190,8 +194,19 @@ namespace VVVV.Nodes
 						           " size:" + vb.Description.SizeInBytes.ToString() +
 						           " usage:" + vb.Description.Usage.ToString());
 					}
-					device.EndScene();
-					device.SetTextureStageState(1, TextureStage.ColorOperation, (int)TextureOperation.Disable);
+					}
+					finally {
+						device.EndScene();
+						device.SetTextureStageState(1, TextureStage.ColorOperation, (int)TextureOperation.Disable);
+						device.SetRenderTarget(0, oldTarget);
+						oldTarget.Dispose();
+						target.Dispose();
+						if (vb != null) {
+							vb.Dispose();
+						}
+						blue.Dispose();
+						red.Dispose();
+					}
 				}
 				catch (Exception e) {
 					FLogger.Log(LogType.Error, "TEST PROBLEM: " + e.Message);
@@ -334,6 +349,7 @@ namespace VVVV.Nodes
 
 		void FillVertexBuffer<T>(VertexBuffer vertexBuffer, T[] vertexArray, int vertexarraySizeInBytes) {
 			var vertexStream = vertexBuffer.Lock(0, vertexarraySizeInBytes, LockFlags.None);
+			GCHandle pin = GCHandle.Alloc(vertexArray, GCHandleType.Pinned);
 			IntPtr ptr = Marshal.UnsafeAddrOfPinnedArrayElement(vertexArray, 0);
 			for (int i = 0; i < vertexarraySizeInBytes; i++) {
 				try {
@@ -342,6 +358,7 @@ namespace VVVV.Nodes
 				catch {
 				}
 			}
+			pin.Free();
 			vertexBuffer.Unlock();
 		}
 	}
