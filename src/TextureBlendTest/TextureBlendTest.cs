@@ -155,10 +155,10 @@ namespace VVVV.Nodes
                   device.SetSamplerState(1, SamplerState.AddressW, TextureAddress.Wrap);
                   device.SetTextureStageState(1, TextureStage.ColorArg1, (int)TextureArgument.Texture);
                   device.SetTextureStageState(1, TextureStage.ColorArg2, (int)TextureArgument.Current);
-                  device.SetTextureStageState(1, TextureStage.ColorOperation, (int)TextureOperation.BlendFactorAlpha);
+                  device.SetTextureStageState(1, TextureStage.ColorOperation, TextureOperation.BlendFactorAlpha);
                   device.SetTextureStageState(1, TextureStage.AlphaArg1, (int)TextureArgument.Texture);
                   device.SetTextureStageState(1, TextureStage.AlphaArg2, (int)TextureArgument.Current);
-                  device.SetTextureStageState(1, TextureStage.AlphaOperation, (int)TextureOperation.BlendFactorAlpha);
+                  device.SetTextureStageState(1, TextureStage.AlphaOperation, TextureOperation.BlendFactorAlpha);
 
                   device.SetTexture(1, FSwitchTexturesIn[0] ? blue : red);
 					}
@@ -197,7 +197,7 @@ namespace VVVV.Nodes
 					}
 					finally {
 						device.EndScene();
-						device.SetTextureStageState(1, TextureStage.ColorOperation, (int)TextureOperation.Disable);
+						device.SetTextureStageState(1, TextureStage.ColorOperation, TextureOperation.Disable);
 						device.SetRenderTarget(0, oldTarget);
 						oldTarget.Dispose();
 						target.Dispose();
